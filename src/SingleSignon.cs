@@ -21,7 +21,7 @@ namespace weldebex
             {
                 config = new Config(e.Args);
             }
-            catch (ArgumentException)
+            catch (Exception ex) when (ex is ArgumentException || ex is FormatException || ex is OverflowException || ex is IOException)
             {
                 MessageBox.Show("Invalid Arguments\n\n" + Config.Usage, "Single Sign-on", MessageBoxButton.OK, MessageBoxImage.Hand);
                 Shutdown(1);
@@ -31,7 +31,6 @@ namespace weldebex
             // Start the main window
             MainWindow w = new MainWindow();
             w.Open(config);
-            w.Show();
         }
     }
 
@@ -53,8 +52,8 @@ namespace weldebex
             ResultFile = cmdLineArgs[1];
             LogFile = cmdLineArgs[2];
             LoadStrings(cmdLineArgs[3]);
-            // A non-numeric delay makes Convert throw FormatException, which startup does not
-            // catch as ArgumentException. A missing string file also escapes that catch.
+            // A non-numeric delay makes Convert throw FormatException or OverflowException, and a
+            // missing string file throws IOException; startup shows the usage for those too.
             DelaySeconds = Convert.ToInt32(cmdLineArgs[4]);
         }
         
@@ -204,24 +203,23 @@ namespace weldebex
         /// </summary>
         private void webcontrol_Navigated(object sender, System.Windows.Navigation.NavigationEventArgs e)
         {
-            // Only the text after the last "&code=" is masked in the log; anything after that
-            // marker, including other query parameters, is dropped from the logged URI.
+            // Only the text after the last "&code=" or "?code=" is masked in the log; anything after
+            // that marker, including other query parameters, is dropped from the logged URI.
             string uri = e.Uri.OriginalString;
             string logUri = uri;
-            int iLogCode = uri.LastIndexOf("&code=");
+            int iLogCode = Math.Max(uri.LastIndexOf("&code="), uri.LastIndexOf("?code="));
             if (iLogCode > 0)
-                logUri = uri.Substring(0, iLogCode) + "&code=<redacted>";
+                logUri = uri.Substring(0, iLogCode + 1) + "code=<redacted>";
             LogLine("Navigate: " + logUri);
 
             // See if there are any errors
             string errorString = "&error=";
             // Error is checked before code, so a URI carrying both markers records the error. Both
-            // searches need the marker past position 0; the leading "&" means a parameter listed
-            // first after "?" is not matched.
-            int iError = uri.LastIndexOf(errorString);
+            // searches also match the parameter listed first after "?".
+            int iError = Math.Max(uri.LastIndexOf(errorString), uri.LastIndexOf("?error="));
             if (iError > 0)
             {
-                // The result becomes the raw remainder of the URI after "&error=", e.g.
+                // The result becomes the raw remainder of the URI after the marker, e.g.
                 // ".../cb?x=1&error=denied&error_description=No" gives "denied No". It is not
                 // URL-decoded.
                 m_result = uri.Substring(iError+errorString.Length);
@@ -239,12 +237,12 @@ namespace weldebex
 
             // Look for ticket
             string ticket = "&code=";
-            int iCode = uri.LastIndexOf(ticket);
+            int iCode = Math.Max(uri.LastIndexOf(ticket), uri.LastIndexOf("?code="));
             if (iCode > 0)
             {
-                // Everything after the last "&code=" is taken, so parameters that follow it end up
-                // inside the stored code.
-                m_code = uri.Substring(iCode + ticket.Length);
+                // The code runs from the marker to the next "&", so parameters that follow it are
+                // left out.
+                m_code = uri.Substring(iCode + ticket.Length).Split('&')[0];
                 m_result = WebAuthResultString.Success;
 
                 WriteResults();

@@ -25,9 +25,9 @@ namespace weldebex
                 string page;
                 if (context.Request.Url.AbsolutePath == "/authorize")
                 {
-                    // The markers follow another parameter, as MainWindow looks for "&code=" and "&error="
-                    page = "<a href=\"/callback?state=1&code=" + Guid.NewGuid() + "\">Sign in</a><br>"
-                         + "<a href=\"/callback?state=1&error=access_denied&error_description=Denied\">Deny</a>";
+                    // The markers come first after "?", and another parameter follows the code
+                    page = "<a href=\"/callback?code=" + Guid.NewGuid() + "&state=1\">Sign in</a><br>"
+                         + "<a href=\"/callback?error=access_denied&error_description=Denied\">Deny</a>";
                 }
                 else
                 {

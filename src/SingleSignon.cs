@@ -299,9 +299,9 @@ namespace weldebex
             // The file is rewritten whole each time, always as two lines. While the code is still
             // null the second line reads just "code:".
             string resultStr = "result:" + m_result;
-            string statusStr = "code:" + m_code;
+            string codeStr = "code:" + m_code;
 
-            string[] lines = { resultStr, statusStr };
+            string[] lines = { resultStr, codeStr };
             File.WriteAllLines(m_config.ResultFile, lines);
         }
 

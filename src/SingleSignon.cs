@@ -319,7 +319,7 @@ namespace weldebex
         {
             LogLine("Opening window");
             Show();
-            WindowState = System.Windows.WindowState.Normal;
+            WindowState = WindowState.Normal;
 
             // Stop timer from ticking more than once
             m_timer.Stop();
